@@ -1,0 +1,34 @@
+using System;
+using Castle.Core;
+using Castle.MicroKernel;
+using Castle.MicroKernel.Context;
+using Castle.MicroKernel.ComponentActivator;
+
+namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.Castle
+{
+    public class CastleExceptionHandlerActivator : DefaultComponentActivator
+    {
+        public CastleExceptionHandlerActivator(ComponentModel model, IKernelInternal kernel, ComponentInstanceDelegate onCreation, ComponentInstanceDelegate onDestruction)
+            : base(model, kernel, onCreation, onDestruction)
+        {
+        }
+
+        ///  Constructs an instance of the requested component using the
+        ///  given constructor and arguments.
+        protected override object CreateInstance( CreationContext context , ConstructorCandidate constructor , object[] arguments ) {
+            try {
+                return base.CreateInstance( context , constructor , arguments );
+            } catch( Exception createException ) {
+                var innerException = createException.InnerException;
+                if( null != innerException ) {
+                    var innerInnerException = innerException.InnerException;
+                    if( null != innerInnerException ) {
+                        throw innerInnerException;
+                    }
+                }
+                throw;
+            }
+        }
+
+    }
+}

@@ -123,6 +123,11 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.F
             throw new System.NotSupportedException("DataStorage.Permissions.ElementPermissionFileSource.readRecords is not supported by Revit Server 2013 and earlier version.");
         }
 
+        public void readRecords(TransactionId transactionId, ICollection<PermissionRecord> updatedRecords, ICollection<PermissionRecord> deletedRecords)
+        {
+            throw new System.NotSupportedException("DataStorage.Permissions.ElementPermissionFileSource.readRecords is not supported: the permission file keeps no transaction ids.");
+        }
+
         public PermissionRecord readRecord(ElementPermissionId toReadId, out bool bDeleted)
         {   
             checkAccess(true);            

@@ -20,11 +20,9 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.Castle
                 return base.CreateInstance( context , constructor , arguments );
             } catch( Exception createException ) {
                 var innerException = createException.InnerException;
+                // Windsor 6 wraps the constructor's exception once (no TargetInvocationException in between)
                 if( null != innerException ) {
-                    var innerInnerException = innerException.InnerException;
-                    if( null != innerInnerException ) {
-                        throw innerInnerException;
-                    }
+                    throw innerException;
                 }
                 throw;
             }

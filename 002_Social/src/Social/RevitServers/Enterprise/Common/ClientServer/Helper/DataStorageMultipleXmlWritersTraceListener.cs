@@ -47,8 +47,9 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper
                 Array.Copy(inheritedArray, array, inheritedArray.Length);
             }
 
-            array[len - 2] = sFileCountQuotaAttribute;
-            array[len - 1] = sFileSizeQuotaAttribute;
+            // the configuration system keeps a listener's attribute names in lower case and checks them case-sensitively
+            array[len - 2] = sFileCountQuotaAttribute.ToLowerInvariant();
+            array[len - 1] = sFileSizeQuotaAttribute.ToLowerInvariant();
             return array;
         }
 

@@ -55,7 +55,7 @@ namespace RevitServer.Stubs
         }
 
         /// <summary>
-        /// The self-signed certificate (CN and DNS name localhost) presented to the secured bindings
+        /// The self-signed certificate (DNS name localhost) presented to the secured bindings
         /// </summary>
         public X509Certificate2 Certificate
         {
@@ -76,7 +76,7 @@ namespace RevitServer.Stubs
         {
             using (RSA key = RSA.Create(2048))
             {
-                CertificateRequest request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                CertificateRequest request = new CertificateRequest("CN=localhost, OU=" + Guid.NewGuid().ToString("N"), key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                 // key identifiers let the chain builder tell this root from other roots of the same name
                 X509SubjectKeyIdentifierExtension keyIdentifier = new X509SubjectKeyIdentifierExtension(request.PublicKey, false);
                 request.CertificateExtensions.Add(keyIdentifier);
@@ -113,6 +113,7 @@ namespace RevitServer.Stubs
         {
             using (client)
             {
+                client.NoDelay = true;
                 try
                 {
                     ServeRecords(client.GetStream());

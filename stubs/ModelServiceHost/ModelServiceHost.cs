@@ -24,13 +24,14 @@ namespace RevitServer.Stubs
     public sealed class ModelServiceHost : IDisposable
     {
         /// <summary>
-        /// What one request was: the address it was sent to (framing via) and the one it was addressed to (To header)
+        /// What one request was: the address it was sent to (framing via), the one it was addressed to (To header), whether over TLS
         /// </summary>
         public class ReceivedRequest
         {
             public string Via { get; set; }
             public Uri To { get; set; }
             public string Action { get; set; }
+            public bool OverTls { get; set; }
         }
 
         private readonly TcpListener mListener = new TcpListener(IPAddress.Loopback, 0);
@@ -165,7 +166,7 @@ namespace RevitServer.Stubs
                         stream.Flush();
                         break;
                     case 0x06: // sized envelope
-                        byte[] reply = Answer(via, encoder, ReadBytes(stream, ReadInt(stream)));
+                        byte[] reply = Answer(via, stream is SslStream, encoder, ReadBytes(stream, ReadInt(stream)));
                         stream.WriteByte(0x06);
                         WriteInt(stream, reply.Length);
                         stream.Write(reply, 0, reply.Length);
@@ -177,7 +178,7 @@ namespace RevitServer.Stubs
                         {
                             chunks.Write(ReadBytes(stream, size));
                         }
-                        byte[] streamedReply = Answer(via, encoder, chunks.ToArray());
+                        byte[] streamedReply = Answer(via, stream is SslStream, encoder, chunks.ToArray());
                         stream.WriteByte(0x05);
                         WriteInt(stream, streamedReply.Length);
                         stream.Write(streamedReply, 0, streamedReply.Length);
@@ -199,7 +200,7 @@ namespace RevitServer.Stubs
             }
         }
 
-        private byte[] Answer(string via, MessageEncoder encoder, byte[] data)
+        private byte[] Answer(string via, bool overTls, MessageEncoder encoder, byte[] data)
         {
             byte[] buffer = mBufferManager.TakeBuffer(data.Length);
             Buffer.BlockCopy(data, 0, buffer, 0, data.Length);
@@ -207,7 +208,7 @@ namespace RevitServer.Stubs
             {
                 lock (mRequests)
                 {
-                    mRequests.Add(new ReceivedRequest { Via = via, To = request.Headers.To, Action = request.Headers.Action });
+                    mRequests.Add(new ReceivedRequest { Via = via, To = request.Headers.To, Action = request.Headers.Action, OverTls = overTls });
                 }
 
                 using (Message reply = Reply(request))

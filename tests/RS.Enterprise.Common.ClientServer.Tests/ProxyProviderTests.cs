@@ -77,7 +77,9 @@ namespace RS.Enterprise.Common.ClientServer.Tests
             foreach ((string binding, Func<IClientProxy<IModelService>> getProxy) in kinds)
             {
                 Assert.Equal(12345UL, GetSize(getProxy(), mFixture.FilePath));
-                Assert.Equal("net.tcp://" + node + "/ModelService2015/ModelService.svc/" + binding, mFixture.Host.Requests[^1].Via);
+                ModelServiceHost.ReceivedRequest request = mFixture.Host.Requests[^1];
+                Assert.Equal("net.tcp://" + node + "/ModelService2015/ModelService.svc/" + binding, request.Via);
+                Assert.Equal(binding.StartsWith("Secured"), request.OverTls);
             }
         }
 

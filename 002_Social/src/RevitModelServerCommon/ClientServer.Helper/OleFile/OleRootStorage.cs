@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.Exceptions;
 
 namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.OleFile
 {

@@ -1,0 +1,16 @@
+using System;
+
+namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.OleFile
+{
+    /// <summary>
+    /// Access and sharing modes of OLE structured storage objects (the STGM values).
+    /// </summary>
+    [Flags]
+    public enum StorageMode : int
+    {
+        Write = 0x00000001,
+        ReadWrite = 0x00000002,
+        ShareExclusive = 0x00000010,
+        Create = 0x00001000
+    }
+}

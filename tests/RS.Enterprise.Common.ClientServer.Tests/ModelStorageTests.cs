@@ -1,9 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Xml;
+using Autodesk.RevitServer.Enterprise.Common.ClientServer.DataContract.Model;
 using Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.ModelStorage;
 using Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.Utils;
+using Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.VersionManager;
+using Autodesk.Social.Core.InversionOfControl;
 using Xunit;
 
 namespace RS.Enterprise.Common.ClientServer.Tests
@@ -20,6 +25,139 @@ namespace RS.Enterprise.Common.ClientServer.Tests
         public void Dispose()
         {
             Directory.Delete(mFolder, true);
+        }
+
+        private static IModelIdentificationFile openIdentificationFile(string path)
+        {
+            return CastleClassFactory.Instance.Resolve<IModelIdentificationFile>(
+                new Dictionary<string, object> { { "strIdentificationFilePath", path } });
+        }
+
+        // a model storage folder: identification file of data format 3.0 and a data folder with version 1 of every stream
+        private string createModel(string name)
+        {
+            string storagePath = Path.Combine(mFolder, name);
+            using (IModelIdentificationFile idFile = ModelIdentificationFile.create(Path.Combine(storagePath, "Model.rvt"),
+                new GUIDValue(Guid.NewGuid()), FileVersion.LatestVersion))
+            {
+                idFile.setModelFormatVersion(ProductReleaseVersion.ReleaseVersion_2019, DataFormatVersion.Version_3_0,
+                    PermissionsFormatVersion.Version_0_2);
+            }
+            string dataPath = Directory.CreateDirectory(Path.Combine(storagePath, "Data")).FullName;
+            for (ModelDataStreamType type = 0; type <= ModelDataStreamType.mdstProjectInformation; type++)
+            {
+                File.WriteAllText(Path.Combine(dataPath, new ModelDataStreamIdentifier(type).DataName + ".1.dat"), "");
+            }
+            File.WriteAllText(Path.Combine(dataPath, "0_7.rws"), "");
+            return storagePath;
+        }
+
+        [Fact]
+        public void ModelIdentificationFileKeepsVersionsAndIdentitiesAndUpgrades()
+        {
+            GUIDValue guid = new GUIDValue(Guid.NewGuid());
+            string path = Path.Combine(mFolder, "latest", "Model.rvt");
+            ModelIdentificationFile.create(path, guid, FileVersion.LatestVersion).Dispose();
+            using (IModelIdentificationFile idFile = openIdentificationFile(path))
+            {
+                Assert.Equal(guid.GUID, idFile.getModelIdentity().IdentityGUID.GUID);
+                Assert.True(idFile.setModelFormatVersion(ProductReleaseVersion.ReleaseVersion_2019,
+                    DataFormatVersion.Version_2_0, PermissionsFormatVersion.Version_0_2));
+                Assert.Equal(ProductReleaseVersion.ReleaseVersion_2019, idFile.getProductReleaseVersion());
+                Assert.Equal(DataFormatVersion.Version_2_0, idFile.getDataFormatVersion());
+                Assert.Equal(PermissionsFormatVersion.Version_0_2, idFile.getPermissionsFormatVersion());
+
+                ModelIdentity newIdentity = idFile.setNewModelIdentity();
+                Assert.NotEqual(guid.GUID, newIdentity.IdentityGUID.GUID);
+                Assert.Equal(newIdentity.IdentityGUID.GUID, idFile.getModelIdentity().IdentityGUID.GUID);
+                Assert.Equal(DataFormatVersion.Version_2_0, idFile.getDataFormatVersion());
+            }
+
+            string oldPath = Path.Combine(mFolder, "old", "Model.rvt");
+            ModelIdentificationFile.create(oldPath, guid, FileVersion.Version_1_0).Dispose();
+            using (IModelIdentificationFile idFile = openIdentificationFile(oldPath))
+            {
+                Assert.Equal(guid.GUID, idFile.getPermissionsIdentity().IdentityGUID.GUID);
+                Assert.Equal(ModelIdentity.IdentityForModelsPre2013.IdentityGUID.GUID, idFile.getModelIdentity().IdentityGUID.GUID);
+                idFile.upgradeToIfNeeded(FileVersion.LatestVersion);
+            }
+            using (IModelIdentificationFile idFile = openIdentificationFile(oldPath))
+            {
+                Assert.Equal(guid.GUID, idFile.getModelIdentity().IdentityGUID.GUID);
+                Assert.Equal(ProductReleaseVersion.ReleaseVersion_2019, idFile.getProductReleaseVersion());
+            }
+        }
+
+        [Fact]
+        public void ModelDataVersionManagerKeepsTheLatestStreamFiles()
+        {
+            string storagePath = createModel("versions");
+            string dataPath = Path.Combine(storagePath, "Data");
+            foreach (string name in new[] { "global.3.dat", "global.2.dat", "history.2.dat", "0_4.rws", "1_0.rws", "2_0.rws", "x.chk" })
+            {
+                File.WriteAllText(Path.Combine(dataPath, name), "");
+            }
+
+            IDictionary<string, string> nonElemStreamFiles = new Dictionary<string, string>();
+            IDictionary<int, string> elemStreamFiles = new Dictionary<int, string>();
+            using (IModelDataVersionManager manager = CastleClassFactory.Instance.Resolve<IModelDataVersionManager>(
+                new Dictionary<string, object> { { "strModelStoragePath", storagePath } }))
+            {
+                Assert.True(manager.GetLatestStreamFiles(ref nonElemStreamFiles, ref elemStreamFiles));
+                Assert.Equal(12, nonElemStreamFiles.Count);
+                Assert.Equal(Path.Combine(dataPath, "global.3.dat"), nonElemStreamFiles["global"]);
+                Assert.Equal(Path.Combine(dataPath, "history.2.dat"), nonElemStreamFiles["history"]);
+                Assert.Equal(Path.Combine(dataPath, "contents.1.dat"), nonElemStreamFiles["contents"]);
+                Assert.Equal(new[] { 0, 2 }, elemStreamFiles.Keys.OrderBy(k => k));
+                Assert.Equal(Path.Combine(dataPath, "0_4.rws"), elemStreamFiles[0]);
+
+                Assert.Equal(new[] { "0_7.rws", "1_0.rws", "global.1.dat", "global.2.dat", "history.1.dat" },
+                    manager.DeleteOldStreamFiles().OrderBy(n => n, StringComparer.Ordinal));
+            }
+            Assert.Equal(14, Directory.GetFiles(dataPath).Length);
+
+            File.Delete(Path.Combine(dataPath, "contents.1.dat"));
+            using (IModelDataVersionManager manager = CastleClassFactory.Instance.Resolve<IModelDataVersionManager>(
+                new Dictionary<string, object> { { "modelDataPath", dataPath }, { "formatVersion", DataFormatVersion.Version_3_0 } }))
+            {
+                Assert.Throws<FileNotFoundException>(() => manager.Initialize(true));
+            }
+        }
+
+        [Fact]
+        public void BasicFileInfoRoundTripsThroughTheModelDataFolder()
+        {
+            string dataPath = Path.Combine(createModel("basic"), "Data");
+            BasicFileInfo written = new BasicFileInfo
+            {
+                WorksharingState = WorksharingState.WS_Local, Username = "jane", CentralPath = "/folderA/modelA.rvt",
+                BuildVersion = "20140223_1515(x64)", SavedPath = "C:\\local\\modelA.rvt", OpenWorksetDefault = 3, IsLT = true,
+                CentralIdentity = ModelIdentity.NewModelIdentity, LocaleWhenSaved = "ENU", AllLocalChangesSavedToCentral = true,
+                LatestCentralVersion = 42, LatestCentralEpisodeGUID = new GUIDValue(Guid.NewGuid()),
+                UniqueDocumentVersionGUID = new GUIDValue(Guid.NewGuid()), UniqueDocumentVersionSequence = 7
+            };
+            ModelBasicFileInfoStream stream = new ModelBasicFileInfoStream(DataFormatVersion.Version_3_0);
+            Assert.True(stream.WriteToModelDataFolder(dataPath, written));
+
+            BasicFileInfo read = stream.ReadFromModelDataFolder(dataPath);
+            Assert.Equal(written.ToString(), read.ToString()); // every field
+        }
+
+        [Fact]
+        public void ProjectInformationIsTheFirstZipEntryAsXml()
+        {
+            string dataPath = Path.Combine(createModel("projectinfo"), "Data");
+            using (ZipArchive archive = ZipFile.Open(Path.Combine(dataPath, "projectinformation.2.dat"), ZipArchiveMode.Create))
+            {
+                using (StreamWriter writer = new StreamWriter(archive.CreateEntry("info.xml").Open()))
+                {
+                    writer.Write("<ProjectInformation><Name>Tower</Name></ProjectInformation>");
+                }
+                archive.CreateEntry("other.bin");
+            }
+
+            XmlDocument document = new ModelProjectInformationStream(DataFormatVersion.Version_3_0).ReadFromModelDataFolder(dataPath);
+            Assert.Equal("Tower", document.SelectSingleNode("/ProjectInformation/Name").InnerText);
         }
 
         [Fact]

@@ -112,7 +112,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.SQLite
                         if (innerEx is SQLiteException)
                         {
                             SQLiteException sqLiteEx = innerEx as SQLiteException;
-                            if (sqLiteEx.ErrorCode == SQLiteErrorCode.Busy)
+                            if (sqLiteEx.ResultCode == SQLiteErrorCode.Busy)
                             {
                                 // Reached the maximum number of failed retry attempts.
                                 if (retryCount++ > maxRetry)

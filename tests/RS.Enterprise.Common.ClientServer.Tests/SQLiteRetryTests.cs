@@ -11,7 +11,7 @@ namespace RS.Enterprise.Common.ClientServer.Tests
     public class SQLiteRetryTests
     {
         [Fact]
-        public void BlockedConnectionGetsItsTransactionOnceTheWriterCommits()
+        public async Task BlockedConnectionGetsItsTransactionOnceTheWriterCommits()
         {
             string folder = Path.Combine(Path.GetTempPath(), "sqlretry_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -33,7 +33,7 @@ namespace RS.Enterprise.Common.ClientServer.Tests
                     Assert.False(waiting.IsCompleted);
                     writing.CommitWithRetry();
 
-                    using (SQLiteTransaction got = waiting.Result)
+                    using (SQLiteTransaction got = await waiting)
                     using (SQLiteCommand command = new SQLiteCommand("INSERT INTO T VALUES (1)", second.Connection, got))
                     {
                         Assert.Equal(1, command.ExecuteNonQueryWithRetry());

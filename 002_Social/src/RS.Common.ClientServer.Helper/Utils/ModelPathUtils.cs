@@ -18,6 +18,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.Utils
     public class ModelPathUtils : IModelPathUtils
     {
         private const char sSlash = '/';
+        private const string sLockExtension = ".lock";
         private static readonly char[] sSeparators = { '/', '\\' };
 
         // the longest file path inside a model's storage folder: "/Data/" and a stream file name
@@ -75,11 +76,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.Utils
 
         public string GetModelNameAndSubfolderPathFromModelDataPath(string strModelPath, out string strSubFolderPath)
         {
-            string path = strModelPath;
-            if (path.EndsWith(".lock", StringComparison.OrdinalIgnoreCase))
-            {
-                path = path.Substring(0, path.Length - ".lock".Length);
-            }
+            string path = withoutLockExtension(strModelPath);
 
             strSubFolderPath = string.Empty;
             string[] components = splitPath(path);
@@ -220,10 +217,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.Utils
         public string GetModelPathFromModelLockDBPath(string modelLockDBPath)
         {
             // <model path>.lock/<metadata file>
-            string lockPath = modelLockDBPath.Substring(0, modelLockDBPath.LastIndexOfAny(sSeparators));
-            return lockPath.EndsWith(".lock", StringComparison.OrdinalIgnoreCase)
-                ? lockPath.Substring(0, lockPath.Length - ".lock".Length)
-                : lockPath;
+            return withoutLockExtension(modelLockDBPath.Substring(0, modelLockDBPath.LastIndexOfAny(sSeparators)));
         }
 
         public string GetModelPathFromModelStoragePath(string modelStoragePath)
@@ -243,6 +237,14 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.Utils
         public string GetRelativeModelPathParentFolder(string relativeModelPath)
         {
             return sSlash + GetModelDataPathUsingModelPath(relativeModelPath);
+        }
+
+        // a model's lock database sits in "<model path>.lock"
+        private static string withoutLockExtension(string path)
+        {
+            return path.EndsWith(sLockExtension, StringComparison.OrdinalIgnoreCase)
+                ? path.Substring(0, path.Length - sLockExtension.Length)
+                : path;
         }
 
         private static string[] splitPath(string path)

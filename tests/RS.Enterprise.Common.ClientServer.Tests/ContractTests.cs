@@ -71,6 +71,12 @@ namespace RS.Enterprise.Common.ClientServer.Tests
             LatestModelVersionResponseMessage version = RoundTrip(new LatestModelVersionResponseMessage { Version = new VersionNumber(7) }, "LatestModelVersionResponse");
             Assert.Equal(7, version.Version.Major);
 
+            Guid model = Guid.NewGuid();
+            FileDownloadRequestMessage download = RoundTrip(new FileDownloadRequestMessage(request.SessionToken, new EpisodeGuid(), model + "\\data.dat"), "DownloadFile");
+            Assert.Equal(model + "\\data.dat", download.FileId);
+            Assert.Equal(sessionId, download.SessionToken.SessionId);
+            Assert.NotNull(download.CreationDate);
+
             TypedMessageConverter commitConverter = TypedMessageConverter.Create(typeof(CommitWriteDataRequestMessage), "CommitWriteData");
             Message commit = commitConverter.ToMessage(new CommitWriteDataRequestMessage { Comment = "synchronized" }, MessageVersion.Soap12WSAddressing10);
             using (XmlDictionaryReader reader = commit.GetReaderAtBodyContents())
@@ -104,6 +110,14 @@ namespace RS.Enterprise.Common.ClientServer.Tests
             Assert.Equal(new ElementPermissionId(new GUIDValue(element), new OriginalElementId(42)), read.ElementsToKeepPermissions.Single());
             Assert.Equal(new EpisodeId(5), read.LastModificationEpisode);
             Assert.False(read.ChangeAllOrNone);
+
+            ElementPermissionIdSet ids = new ElementPermissionIdSet { new ElementPermissionId(new GUIDValue(element), new OriginalElementId(7)) };
+            ElementPermissionRequest request = new ElementPermissionRequest(new PermissionRequestId(new GUIDValue(Guid.NewGuid())), new UserId(2), new TimeStamp(9), ids);
+            ElementPermissionRequest readRequest = Assert.Single(DataContractRoundTrip(new ElementPermissionRequestList { request }, out xml));
+            Assert.Equal(request.RequestId, readRequest.RequestId);
+            Assert.Equal(new UserId(2), readRequest.UserId);
+            Assert.Equal(9UL, readRequest.CreationTimeStamp.asUlong());
+            Assert.Equal(ids, readRequest.ElementIdSet);
         }
 
         [Fact]

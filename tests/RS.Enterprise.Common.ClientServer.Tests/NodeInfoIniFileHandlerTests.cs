@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper;
+using Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.Exceptions;
 using Xunit;
 
 namespace RS.Enterprise.Common.ClientServer.Tests
@@ -29,6 +30,12 @@ namespace RS.Enterprise.Common.ClientServer.Tests
             {
                 Directory.Delete(folder, true);
             }
+        }
+
+        [Fact]
+        public void NodeWithoutTheRoleMachineVariableIsMissingItsRoles()
+        {
+            Assert.Throws<MissingRoleEnvironmentVariableException>(() => Node.Instance);
         }
     }
 }

@@ -95,6 +95,16 @@ namespace RS.Enterprise.Common.ClientServer.Tests
                     Assert.Null(source.readRecord(Elem(4), out bDeleted));
                 }
             }
+
+            using (ElementPermissionFileSource source = Open(new ElementPermissionFileSource(), path, version, SourceOption.Open, false))
+            {
+                source.writeAllRecords(new TransactionId(4), new List<PermissionRecord>());
+            }
+
+            using (ElementPermissionFileSource source = Open(new ElementPermissionFileSource(), path, version, SourceOption.Open, true))
+            {
+                Assert.Equal(0, source.readAll(new List<PermissionRecord>()));
+            }
         }
 
         [Fact]

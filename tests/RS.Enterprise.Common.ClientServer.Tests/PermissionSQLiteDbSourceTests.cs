@@ -139,6 +139,24 @@ namespace RS.Enterprise.Common.ClientServer.Tests
             {
                 source.closePermissionSource();
             }
+
+            // an element table of the 2012 schema gets the workset and creation date columns when the data source opens it
+            ElementPermissionId old = ElemId(4);
+            ElementPermissionSQLiteDbSource oldSource = Open(new ElementPermissionSQLiteDbSource(), PermissionsFormatVersion.Version_0_2);
+            oldSource.writeAllRecords(new TransactionId(1), new[] { Elem(old, sBob, 1) });
+            oldSource.closePermissionSource();
+            ElementPermissionDataSQLiteDbSource upgraded = new ElementPermissionDataSQLiteDbSource();
+            upgraded.openPermissionSource(Path.Combine(mFolder, "ElementPermissionSQLiteDbSourceVersion_0_2.db"), PermissionsFormatVersion.Version_0_2, SourceOption.Open, false);
+            try
+            {
+                List<ElementPermissionRecord> upgradedRecords = new List<ElementPermissionRecord>();
+                Assert.Equal(1, upgraded.readAllElements(upgradedRecords));
+                Assert.Equal(Elem(old, sBob, 1), upgradedRecords[0].PermissionRecord);
+            }
+            finally
+            {
+                upgraded.closePermissionSource();
+            }
         }
 
         [Fact]
@@ -260,6 +278,16 @@ namespace RS.Enterprise.Common.ClientServer.Tests
                 RequestsPack again = new RequestsPack();
                 again.Requests.Add(new ElementPermissionRequest(requestId, sAlice, new TimeStamp(78), new ElementPermissionIdSet { b }));
                 Assert.False(source.appendRequests(again));
+
+                PermissionRequestId appendedId = new PermissionRequestId(new GUIDValue(Guid.NewGuid()));
+                RequestsPack appended = new RequestsPack();
+                appended.Requests.Add(new ElementPermissionRequest(appendedId, sAlice, new TimeStamp(79), new ElementPermissionIdSet { b }));
+                appended.ReadableElementInfoMap.Add(b, new ReadableElementInfo(new ElementId(20), new WorksetId(4), sBob));
+                Assert.True(source.appendRequests(appended));
+                read = new RequestsPack();
+                Assert.Equal(2, source.readAll(read));
+                Assert.Equal(new[] { requestId, appendedId }, read.Requests.Select(r => r.RequestId));
+                Assert.Equal(version >= PermissionsFormatVersion.Version_0_2 ? 2 : 0, read.ReadableElementInfoMap.Count);
             }
             finally
             {

@@ -74,12 +74,22 @@ namespace RS.Enterprise.Common.ClientServer.Tests
                 ("SecuredFast", () => provider.GetSecuredFastProxy<IModelService>(node)),
             };
 
-            foreach ((string binding, Func<IClientProxy<IModelService>> getProxy) in kinds)
+            string smallFile = mFixture.FilePath + ".small";
+            File.WriteAllBytes(smallFile, new byte[678]);
+            try
             {
-                Assert.Equal(12345UL, GetSize(getProxy(), mFixture.FilePath));
-                ModelServiceHost.ReceivedRequest request = mFixture.Host.Requests[^1];
-                Assert.Equal("net.tcp://" + node + "/ModelService2015/ModelService.svc/" + binding, request.Via);
-                Assert.Equal(binding.StartsWith("Secured"), request.OverTls);
+                foreach ((string binding, Func<IClientProxy<IModelService>> getProxy) in kinds)
+                {
+                    Assert.Equal(12345UL, GetSize(getProxy(), mFixture.FilePath));
+                    Assert.Equal(678UL, GetSize(getProxy(), smallFile));
+                    ModelServiceHost.ReceivedRequest request = mFixture.Host.Requests[^1];
+                    Assert.Equal("net.tcp://" + node + "/ModelService2015/ModelService.svc/" + binding, request.Via);
+                    Assert.Equal(binding.StartsWith("Secured"), request.OverTls);
+                }
+            }
+            finally
+            {
+                File.Delete(smallFile);
             }
         }
 
@@ -93,6 +103,14 @@ namespace RS.Enterprise.Common.ClientServer.Tests
             ModelServiceHost.ReceivedRequest request = mFixture.Host.Requests[^1];
             Assert.Equal("net.tcp://" + router + "/LocalService2015/LocalService.svc/Routed", request.Via);
             Assert.Equal(new Uri("net.tcp://target-node:8808/ModelService2015/ModelService.svc/Routed"), request.To);
+            Assert.False(request.OverTls);
+
+            IClientProxy<IModelService> secured = ProxyProvider.Instance.GetSecuredRoutedProxy<ILocalService, IModelService>(router, "target-node:8808");
+            Assert.Equal(12345UL, GetSize(secured, mFixture.FilePath));
+            request = mFixture.Host.Requests[^1];
+            Assert.Equal("net.tcp://" + router + "/LocalService2015/LocalService.svc/SecuredRouted", request.Via);
+            Assert.Equal(new Uri("net.tcp://target-node:8808/ModelService2015/ModelService.svc/SecuredRouted"), request.To);
+            Assert.True(request.OverTls);
         }
 
         [Fact]

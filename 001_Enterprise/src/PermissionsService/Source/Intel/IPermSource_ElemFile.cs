@@ -255,6 +255,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.F
             if (bOverwrite)
             {
                 mPermRecordDict = new SortedDictionary<ElementPermissionId, PermissionInfo>();
+                mIsDirty = true;
             }
             else
             {

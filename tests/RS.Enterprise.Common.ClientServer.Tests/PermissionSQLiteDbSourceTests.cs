@@ -146,7 +146,7 @@ namespace RS.Enterprise.Common.ClientServer.Tests
             oldSource.writeAllRecords(new TransactionId(1), new[] { Elem(old, sBob, 1) });
             oldSource.closePermissionSource();
             ElementPermissionDataSQLiteDbSource upgraded = new ElementPermissionDataSQLiteDbSource();
-            upgraded.openPermissionSource(Path.Combine(mFolder, "ElementPermissionSQLiteDbSourceVersion_0_2.db"), PermissionsFormatVersion.Version_0_2, SourceOption.Open, false);
+            upgraded.openPermissionSource(oldSource.SourcePath, PermissionsFormatVersion.Version_0_2, SourceOption.Open, false);
             try
             {
                 List<ElementPermissionRecord> upgradedRecords = new List<ElementPermissionRecord>();

@@ -282,11 +282,14 @@ namespace RS.Enterprise.Common.ClientServer.Tests
                 PermissionRequestId appendedId = new PermissionRequestId(new GUIDValue(Guid.NewGuid()));
                 RequestsPack appended = new RequestsPack();
                 appended.Requests.Add(new ElementPermissionRequest(appendedId, sAlice, new TimeStamp(79), new ElementPermissionIdSet { b }));
+                PermissionRequestId emptyId = new PermissionRequestId(new GUIDValue(Guid.NewGuid()));
+                appended.Requests.Add(new ElementPermissionRequest(emptyId, sAlice, new TimeStamp(80), new ElementPermissionIdSet()));
                 appended.ReadableElementInfoMap.Add(b, new ReadableElementInfo(new ElementId(20), new WorksetId(4), sBob));
                 Assert.True(source.appendRequests(appended));
                 read = new RequestsPack();
-                Assert.Equal(2, source.readAll(read));
-                Assert.Equal(new[] { requestId, appendedId }, read.Requests.Select(r => r.RequestId));
+                Assert.Equal(3, source.readAll(read));
+                Assert.Equal(new[] { requestId, appendedId, emptyId }, read.Requests.Select(r => r.RequestId));
+                Assert.Empty(read.Requests[2].ElementIdSet);
                 Assert.Equal(version >= PermissionsFormatVersion.Version_0_2 ? 2 : 0, read.ReadableElementInfoMap.Count);
             }
             finally

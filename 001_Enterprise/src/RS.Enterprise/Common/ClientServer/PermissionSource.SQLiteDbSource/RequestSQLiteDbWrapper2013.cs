@@ -259,6 +259,9 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
                         currReqDbId = rqId;
                     }
 
+                    if (dataReader.IsDBNull(3))
+                        continue;
+
                     var origElemId = new OriginalElementId(dataReader.GetInt32(3));
                     var edId = new GUIDValue(dataReader.GetGuid(4));
                     ElementPermissionId elemPId = new ElementPermissionId(edId, origElemId);

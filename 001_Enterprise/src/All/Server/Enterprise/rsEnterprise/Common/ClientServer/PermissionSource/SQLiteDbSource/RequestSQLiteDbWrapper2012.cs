@@ -173,6 +173,8 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
                   //
                   // PermissionRequestedElement
                   //
+                  if (r.IsDBNull(3))
+                     continue;
                   OriginalElementId originalElementId = new OriginalElementId(r.GetInt32(3));
                   GUIDValue elementGuid = new GUIDValue(r.GetGuid(4));
                   ElementPermissionId requestedElement = new ElementPermissionId(elementGuid, originalElementId);

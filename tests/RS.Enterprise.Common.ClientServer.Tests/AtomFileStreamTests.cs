@@ -39,8 +39,15 @@ namespace RS.Enterprise.Common.ClientServer.Tests
                     stream.Write(newContent, 0, newContent.Length);
                     stream.endAtomWrite();
                     Assert.False(File.Exists(backup));
+                    stream.Close();
                 }
                 Assert.Equal("new", File.ReadAllText(path));
+
+                // a stream that cannot be read back gives no backup, and says so
+                using (AtomFileStream stream = new AtomFileStream(path, FileMode.Open, FileAccess.Write, FileShare.None))
+                {
+                    Assert.Throws<IOException>(() => stream.beginAtomWrite());
+                }
             }
             finally
             {

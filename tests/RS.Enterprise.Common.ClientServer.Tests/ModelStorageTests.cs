@@ -86,6 +86,22 @@ namespace RS.Enterprise.Common.ClientServer.Tests
                 Assert.Equal(guid.GUID, idFile.getModelIdentity().IdentityGUID.GUID);
                 Assert.Equal(ProductReleaseVersion.ReleaseVersion_2019, idFile.getProductReleaseVersion());
             }
+
+            // a file of version 2.0, created so or upgraded to it, has no product release version
+            string v20Path = Path.Combine(mFolder, "v20", "Model.rvt");
+            ModelIdentificationFile.create(v20Path, guid, FileVersion.Version_2_0).Dispose();
+            ModelIdentificationFile.create(oldPath, guid, FileVersion.Version_1_0).Dispose();
+            using (IModelIdentificationFile idFile = openIdentificationFile(oldPath))
+            {
+                idFile.upgradeToIfNeeded(FileVersion.Version_2_0);
+            }
+            foreach (string v20File in new[] { v20Path, oldPath })
+            {
+                using (IModelIdentificationFile idFile = openIdentificationFile(v20File))
+                {
+                    Assert.Equal(ProductReleaseVersion.ReleaseVersion_UnknownVersion, idFile.getProductReleaseVersion());
+                }
+            }
         }
 
         [Fact]

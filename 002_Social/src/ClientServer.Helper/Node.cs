@@ -15,7 +15,8 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper
         [Flags] public enum NodeRole { None = 0, Accelerator = 1, Host = 2, Admin = 4, Cloud = 8 };
 
         ///  A node can be multiple roles.
-        private NodeRole mRole;
+        ///  Each thread reads the roles into its own copy before it tests them.
+        [ThreadStatic] private static NodeRole mRole;
 
         
         ///  Private constructor ensures that the Node class is a singleton.

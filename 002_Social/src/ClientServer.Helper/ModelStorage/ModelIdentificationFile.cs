@@ -80,7 +80,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.ModelStorag
                         throw new DataStorageModelCorruptedException("Failed to get PermissionsIdentity.", e);
                     }
 
-                    identificationElement.SetAttribute(sVersionAttributeName, sLatestIdentificationFileVersion);
+                    identificationElement.SetAttribute(sVersionAttributeName, sIdentificationFileVersion20);
 
                     // Now move the identity over, replacing the old node, but also converting name
                     ModelIdentity modelIdentity = new ModelIdentity(permissionsIdentity.IdentityGUID);
@@ -496,7 +496,8 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.ModelStorag
             XmlDeclaration xmldecl = xmlDocument.CreateXmlDeclaration(sXMLDocVersion, null, null);
             XmlElement identificationElement = xmlDocument.CreateElement(sRootElementName);
             if (identificationFileVersion >= FileVersion.Version_2_0) {
-                identificationElement.SetAttribute(sVersionAttributeName, sLatestIdentificationFileVersion);
+                identificationElement.SetAttribute(sVersionAttributeName, identificationFileVersion == FileVersion.Version_2_0
+                    ? sIdentificationFileVersion20 : sLatestIdentificationFileVersion);
             }
             xmlDocument.AppendChild(identificationElement);
             xmlDocument.InsertBefore(xmldecl, identificationElement);

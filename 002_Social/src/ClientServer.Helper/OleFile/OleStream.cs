@@ -49,6 +49,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.OleFile
             }
 
             mCOMStream.SetSize(0);
+            mCOMStream.Seek(0, 0 /* STREAM_SEEK_SET */, IntPtr.Zero);
 
             long length = source.Length;
             byte[] data = new byte[BlockSize];

@@ -240,7 +240,11 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.Utils
         /// </summary>
         public override void Close()
         {
-            endAtomWrite();
+            // A stream closed before can neither be read nor written: nothing is left to end.
+            if (CanRead || CanWrite)
+            {
+                endAtomWrite();
+            }
             base.Close();
         }
 
@@ -249,9 +253,13 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.Utils
         /// current content of the file gets archived to the backup file in case an exception
         /// is thrown during following serializing process.
         /// </summary>
+        /// <exception cref="IOException">The backup file could not be made.</exception>
         public void beginAtomWrite()
         {
-            createBackup();
+            if (!createBackup())
+            {
+                throw new IOException("Failed to create the backup file " + mBackupFilePath);
+            }
         }
 
         /// <summary>

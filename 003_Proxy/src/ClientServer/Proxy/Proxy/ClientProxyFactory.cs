@@ -46,7 +46,15 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Proxy
                 string factoryKey = CreateFactoryKey<T>(clientAction, hostEndpointAddress);
 
                 T proxy = default(T);
-                proxy = (T)((ChannelFactory<T>)channelFactoryCache[factoryKey]).CreateChannel();
+                try
+                {
+                    rwl.EnterReadLock();
+                    proxy = (T)((ChannelFactory<T>)channelFactoryCache[factoryKey]).CreateChannel();
+                }
+                finally
+                {
+                    if (rwl.IsReadLockHeld) rwl.ExitReadLock();
+                }
 
                 proxyPair = CreateClientProxy<T>(proxy);
             }
@@ -77,7 +85,15 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Proxy
 
                 Uri viaUri = GetUri(proxyManager.GetRelativeAddressFromFactory(typeof(S)), clientAction);
 
-                proxy = ((ChannelFactory<T>)channelFactoryCache[factoryKey]).CreateChannel(hostEndpointAddress, viaUri);
+                try
+                {
+                    rwl.EnterReadLock();
+                    proxy = ((ChannelFactory<T>)channelFactoryCache[factoryKey]).CreateChannel(hostEndpointAddress, viaUri);
+                }
+                finally
+                {
+                    if (rwl.IsReadLockHeld) rwl.ExitReadLock();
+                }
 
                 proxyPair = CreateClientProxy<T>(proxy);
             }

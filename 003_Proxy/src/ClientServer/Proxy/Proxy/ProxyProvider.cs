@@ -264,15 +264,14 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Proxy
                     proxy.FaultedClientProxy += new EventHandler(HandleFaultedClientProxy);
                     channelCache.Add(channelKey, proxy);
                 }
+
+                return (IClientProxy<T>)channelCache[channelKey];
             }
             finally
             {
                 if (rwl.IsWriteLockHeld) rwl.ExitWriteLock();
                 if (rwl.IsUpgradeableReadLockHeld) rwl.ExitUpgradeableReadLock();
             }
-
-            return (IClientProxy<T>)channelCache[channelKey];
-
         }
 
         private IClientProxy<T> GetChannelFromCache<S, T>(string keyNode, RouteAction clientAction)
@@ -304,14 +303,14 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Proxy
                     proxy.FaultedClientProxy += new EventHandler(HandleFaultedClientProxy);
                     channelCache.Add(channelKey, proxy);
                 }
+
+                return (IClientProxy<T>)channelCache[channelKey];
             }
             finally
             {
                 if (rwl.IsWriteLockHeld) rwl.ExitWriteLock();
                 if (rwl.IsUpgradeableReadLockHeld) rwl.ExitUpgradeableReadLock();
             }
-            
-            return (IClientProxy<T>)channelCache[channelKey];
         }
 
         private void HandleFaultedClientProxy(object sender, EventArgs e)

@@ -46,15 +46,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Proxy
                 string factoryKey = CreateFactoryKey<T>(clientAction, hostEndpointAddress);
 
                 T proxy = default(T);
-                try
-                {
-                    rwl.EnterReadLock();
-                    proxy = (T)((ChannelFactory<T>)channelFactoryCache[factoryKey]).CreateChannel();
-                }
-                finally
-                {
-                    if (rwl.IsReadLockHeld) rwl.ExitReadLock();
-                }
+                proxy = (T)GetChannelFactory<T>(factoryKey).CreateChannel();
 
                 proxyPair = CreateClientProxy<T>(proxy);
             }
@@ -85,15 +77,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Proxy
 
                 Uri viaUri = GetUri(proxyManager.GetRelativeAddressFromFactory(typeof(S)), clientAction);
 
-                try
-                {
-                    rwl.EnterReadLock();
-                    proxy = ((ChannelFactory<T>)channelFactoryCache[factoryKey]).CreateChannel(hostEndpointAddress, viaUri);
-                }
-                finally
-                {
-                    if (rwl.IsReadLockHeld) rwl.ExitReadLock();
-                }
+                proxy = GetChannelFactory<T>(factoryKey).CreateChannel(hostEndpointAddress, viaUri);
 
                 proxyPair = CreateClientProxy<T>(proxy);
             }
@@ -139,6 +123,19 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Proxy
             {
                 if (rwl.IsWriteLockHeld) rwl.ExitWriteLock();
                 if (rwl.IsUpgradeableReadLockHeld) rwl.ExitUpgradeableReadLock();
+            }
+        }
+
+        private ChannelFactory<T> GetChannelFactory<T>(string factoryKey)
+        {
+            try
+            {
+                rwl.EnterReadLock();
+                return (ChannelFactory<T>)channelFactoryCache[factoryKey];
+            }
+            finally
+            {
+                if (rwl.IsReadLockHeld) rwl.ExitReadLock();
             }
         }
 

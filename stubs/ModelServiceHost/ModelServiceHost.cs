@@ -1,4 +1,4 @@
-// Stand-in for the Revit Server model and local services (the WCF servers that the client proxies of 003_Proxy call),
+// Stand-in for the Revit Server model and local services (the WCF servers that the client proxies of Proxy/ call),
 // which are not part of this project. A plain net.tcp listener on loopback: it speaks .NET message framing (duplex
 // sessions of the buffered bindings, singleton exchanges of the streamed ones), decodes and encodes with WCF's own binary
 // message encoder, upgrades to TLS with a self-signed certificate for the secured bindings, and answers the model

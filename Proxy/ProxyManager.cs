@@ -69,13 +69,13 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Proxy
 
         public IClientProxyFactory GetClientProxyFactory(Type t)
         {
-            IClientProxyFactory pCreator;
+            IClientProxyFactory clientProxyFactory;
 
             try
             {
                 rwl.EnterReadLock();
 
-                if (!proxyFactoryCache.TryGetValue(t, out pCreator))
+                if (!proxyFactoryCache.TryGetValue(t, out clientProxyFactory))
                 {
                     throw new ProxyGenerationException("Could not locate a client proxy factory of type " + t.FullName);
                 }
@@ -85,7 +85,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Proxy
                 if (rwl.IsReadLockHeld) rwl.ExitReadLock();
             }
 
-            return pCreator;
+            return clientProxyFactory;
         }
 
         #region IDisposable Members

@@ -4,6 +4,7 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading;
 
+using Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper;
 using Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.Exceptions;
 using Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.Logging;
 using Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.Utils;
@@ -45,8 +46,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Proxy
                 EndpointAddress hostEndpointAddress = clientAction.GetEndpointAddress(relativeAddress);
                 string factoryKey = CreateFactoryKey<T>(clientAction, hostEndpointAddress);
 
-                T proxy = default(T);
-                proxy = (T)GetChannelFactory<T>(factoryKey).CreateChannel();
+                T proxy = GetChannelFactory<T>(factoryKey).CreateChannel();
 
                 proxyPair = CreateClientProxy<T>(proxy);
             }
@@ -73,11 +73,9 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Proxy
                 EndpointAddress hostEndpointAddress = clientAction.GetEndpointAddress(relativeAddress);
                 string factoryKey = CreateFactoryKey<T>(clientAction, hostEndpointAddress);
 
-                T proxy = default(T);
-
                 Uri viaUri = GetUri(proxyManager.GetRelativeAddressFromFactory(typeof(S)), clientAction);
 
-                proxy = GetChannelFactory<T>(factoryKey).CreateChannel(hostEndpointAddress, viaUri);
+                T proxy = GetChannelFactory<T>(factoryKey).CreateChannel(hostEndpointAddress, viaUri);
 
                 proxyPair = CreateClientProxy<T>(proxy);
             }
@@ -152,10 +150,9 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Proxy
             if (viaAddress.StartsWith("staging-node-vpc", StringComparison.CurrentCultureIgnoreCase)
                 && clientAction.Scheme == ActionScheme.TCP_SCHEME)
             {
-                viaAddress += ":2112";
+                viaAddress += ":" + SharedConstants.LoadBalancerIncomingPortForTCP;
             }
 
-            Uri uri;
             string strUri;
             if (!SharedUtils.isPrimaryIPv6Address(viaAddress))
             {
@@ -166,8 +163,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Proxy
                 strUri = clientAction.Scheme + "[" + viaAddress + "]" + relativeViaAddress + clientAction.ClientBinding.BindingName;
             }
 
-            uri = new Uri(strUri);
-            return uri;
+            return new Uri(strUri);
         }
 
         #endregion // Private Methods

@@ -175,7 +175,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Proxy
         {
             if (useCache)
             {
-                return GetChannelFromCache<S, T>(routerNode + targetNode, (RouteAction)((SecuredRouteAction)SecuredRouteAction.GetAction(routerNode, targetNode)));
+                return GetChannelFromCache<S, T>(routerNode + targetNode, (RouteAction)SecuredRouteAction.GetAction(routerNode, targetNode));
             }
 
             return proxyManager.GetProxy<S, T>(SecuredRouteAction.GetAction(routerNode, targetNode));
@@ -284,7 +284,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Proxy
 
                 if (channelCache.ContainsKey(channelKey))
                 {
-                    IChannel channel = channelCache[channelKey].Channel as IChannel;
+                    IChannel channel = channelCache[channelKey].Channel;
                     if (channel == null || !IsChannelOpen(channel))
                     {
                         rwl.EnterWriteLock();

@@ -116,17 +116,17 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
 
             sCreateTableCmdText = string.Format(
                 "CREATE TABLE IF NOT EXISTS {0} ({1} INTEGER PRIMARY KEY AUTOINCREMENT, {2} INTEGER,{3} GUID,{4} INTEGER,{5} INTEGER, {6} INTEGER, {7} INTEGER, {8} GUID, {9} INTEGER)",
-                sTableName, sColNames[0], sColNames[1], sColNames[2], sColNames[3], sColNames[4], sColNames[5], sColNames[6], sColNames[7], sColNames[8]);
+                sTableName, sColNames[(int)Columns.ID], sColNames[(int)Columns.OriginalElementId], sColNames[(int)Columns.ElementGuid], sColNames[(int)Columns.GrantDate], sColNames[(int)Columns.BorrowerId], sColNames[(int)Columns.ModifierId], sColNames[(int)Columns.UpdateTransactionId], sColNames[(int)Columns.WorksetPermissionId], sColNames[(int)Columns.CreationDate]);
 
-            sCreateElementPermissionIdIndexCmdText = string.Format("CREATE INDEX IF NOT EXISTS {0}_{1} ON {2}({0},{1})", sColNames[1], sColNames[2], sTableName);
+            sCreateElementPermissionIdIndexCmdText = string.Format("CREATE INDEX IF NOT EXISTS {0}_{1} ON {2}({0},{1})", sColNames[(int)Columns.OriginalElementId], sColNames[(int)Columns.ElementGuid], sTableName);
 
-            sCreateTransanctionIdIndexCmdText = string.Format("CREATE INDEX IF NOT EXISTS {0} ON {1}({0})", sColNames[6], sTableName);
+            sCreateTransanctionIdIndexCmdText = string.Format("CREATE INDEX IF NOT EXISTS {0} ON {1}({0})", sColNames[(int)Columns.UpdateTransactionId], sTableName);
 
-            sCreateWorksetPermissionIdIndexCmdText = string.Format("CREATE INDEX IF NOT EXISTS {0} ON {1}({0})", sColNames[7], sTableName);
+            sCreateWorksetPermissionIdIndexCmdText = string.Format("CREATE INDEX IF NOT EXISTS {0} ON {1}({0})", sColNames[(int)Columns.WorksetPermissionId], sTableName);
 
             sContainCmdText = string.Format(
                 "SELECT 1 FROM {0} WHERE {1} = ? AND {2} = ? LIMIT 1",
-                sTableName, sColNames[1], sColNames[2]);
+                sTableName, sColNames[(int)Columns.OriginalElementId], sColNames[(int)Columns.ElementGuid]);
 
             sGetSizeCmdText =
                 string.Format("SELECT COUNT(*) FROM {0}", sTableName);
@@ -134,27 +134,27 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
             sIsEmptyCmdText =
                 string.Format("SELECT 1 FROM {0} LIMIT 1", sTableName);
 
-            sReadOneCmdText = string.Format("SELECT * FROM {0} WHERE {1} = ? AND {2} = ?", sTableName, sColNames[1], sColNames[2]);
+            sReadOneCmdText = string.Format("SELECT * FROM {0} WHERE {1} = ? AND {2} = ?", sTableName, sColNames[(int)Columns.OriginalElementId], sColNames[(int)Columns.ElementGuid]);
 
-            sReadGroupCmdText = string.Format("SELECT * FROM {0} WHERE {1} > ?", sTableName, sColNames[6]);
+            sReadGroupCmdText = string.Format("SELECT * FROM {0} WHERE {1} > ?", sTableName, sColNames[(int)Columns.UpdateTransactionId]);
 
-            sReadAllCmdText = string.Format("SELECT * FROM {0} ORDER BY {1} ASC", sTableName, sColNames[0]);
+            sReadAllCmdText = string.Format("SELECT * FROM {0} ORDER BY {1} ASC", sTableName, sColNames[(int)Columns.ID]);
 
-            sReadByWorksetPermissionIdCmdText = string.Format("SELECT * FROM {0} WHERE {1}=? ORDER BY {2} ASC", sTableName, sColNames[7], sColNames[0]);
+            sReadByWorksetPermissionIdCmdText = string.Format("SELECT * FROM {0} WHERE {1}=? ORDER BY {2} ASC", sTableName, sColNames[(int)Columns.WorksetPermissionId], sColNames[(int)Columns.ID]);
 
-            sReadByOwnerCmdText = string.Format("SELECT * FROM {0} WHERE {1}=? ORDER BY {2} ASC", sTableName, sColNames[4], sColNames[0]);
+            sReadByOwnerCmdText = string.Format("SELECT * FROM {0} WHERE {1}=? ORDER BY {2} ASC", sTableName, sColNames[(int)Columns.BorrowerId], sColNames[(int)Columns.ID]);
 
             sInsertCmdText = string.Format(
                 "INSERT INTO {0} ({1}, {2}, {3}, {4}, {5}, {6}, {7}, {8}) VALUES (?,?,?,?,?,?,?,?)",
-                sTableName, sColNames[1], sColNames[2], sColNames[3], sColNames[4],
-                sColNames[5], sColNames[6], sColNames[7], sColNames[8]);
+                sTableName, sColNames[(int)Columns.OriginalElementId], sColNames[(int)Columns.ElementGuid], sColNames[(int)Columns.GrantDate], sColNames[(int)Columns.BorrowerId],
+                sColNames[(int)Columns.ModifierId], sColNames[(int)Columns.UpdateTransactionId], sColNames[(int)Columns.WorksetPermissionId], sColNames[(int)Columns.CreationDate]);
 
             sUpdateCmdText = string.Format(
                 "UPDATE {0} SET {1}=?, {2}=?, {3}=?, {4}=?, {5}=?, {6}=? WHERE {7}=? AND {8}=?".Replace("  ", " "),
-                sTableName, sColNames[3], sColNames[4], sColNames[5], sColNames[6], sColNames[7], sColNames[8], sColNames[1], sColNames[2]);
+                sTableName, sColNames[(int)Columns.GrantDate], sColNames[(int)Columns.BorrowerId], sColNames[(int)Columns.ModifierId], sColNames[(int)Columns.UpdateTransactionId], sColNames[(int)Columns.WorksetPermissionId], sColNames[(int)Columns.CreationDate], sColNames[(int)Columns.OriginalElementId], sColNames[(int)Columns.ElementGuid]);
 
             sDeleteCmdText = string.Format("DELETE FROM {0} WHERE {1}=? AND {2}=?".Replace("  ", " "),
-                sTableName, sColNames[1], sColNames[2]);
+                sTableName, sColNames[(int)Columns.OriginalElementId], sColNames[(int)Columns.ElementGuid]);
 
             sAddColumnWorksetPermCmdText = string.Format("ALTER TABLE {0} ADD COLUMN {1} GUID default '{2}'", sTableName,
                 Columns.WorksetPermissionId.ToString(), Guid.Empty.ToString());
@@ -825,13 +825,13 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
         {
             try
             {
-                OriginalElementId originalElementId = new OriginalElementId(reader.GetInt32(1));
-                GUIDValue elemGuid = new GUIDValue(reader.GetGuid(2));
-                EpisodeId grantDate = new EpisodeId(reader.GetInt32(3));
-                UserId borrowerId = new UserId(reader.GetInt16(4));
-                UserId modifierId = new UserId(reader.GetInt16(5));
-                GUIDValue worksetGuid = new GUIDValue(reader.GetGuid(7));
-                EpisodeId creationDate = new EpisodeId(reader.GetInt32(8));
+                OriginalElementId originalElementId = new OriginalElementId(reader.GetInt32((int)Columns.OriginalElementId));
+                GUIDValue elemGuid = new GUIDValue(reader.GetGuid((int)Columns.ElementGuid));
+                EpisodeId grantDate = new EpisodeId(reader.GetInt32((int)Columns.GrantDate));
+                UserId borrowerId = new UserId(reader.GetInt16((int)Columns.BorrowerId));
+                UserId modifierId = new UserId(reader.GetInt16((int)Columns.ModifierId));
+                GUIDValue worksetGuid = new GUIDValue(reader.GetGuid((int)Columns.WorksetPermissionId));
+                EpisodeId creationDate = new EpisodeId(reader.GetInt32((int)Columns.CreationDate));
 
                 return new ElementPermissionRecord(
                     new ElementPermissionId(elemGuid, originalElementId),

@@ -150,10 +150,10 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
                 sColNames[(int)Columns.ModifierId], sColNames[(int)Columns.UpdateTransactionId], sColNames[(int)Columns.WorksetPermissionId], sColNames[(int)Columns.CreationDate]);
 
             sUpdateCmdText = string.Format(
-                "UPDATE {0} SET {1}=?, {2}=?, {3}=?, {4}=?, {5}=?, {6}=? WHERE {7}=? AND {8}=?".Replace("  ", " "),
+                "UPDATE {0} SET {1}=?, {2}=?, {3}=?, {4}=?, {5}=?, {6}=? WHERE {7}=? AND {8}=?",
                 sTableName, sColNames[(int)Columns.GrantDate], sColNames[(int)Columns.BorrowerId], sColNames[(int)Columns.ModifierId], sColNames[(int)Columns.UpdateTransactionId], sColNames[(int)Columns.WorksetPermissionId], sColNames[(int)Columns.CreationDate], sColNames[(int)Columns.OriginalElementId], sColNames[(int)Columns.ElementGuid]);
 
-            sDeleteCmdText = string.Format("DELETE FROM {0} WHERE {1}=? AND {2}=?".Replace("  ", " "),
+            sDeleteCmdText = string.Format("DELETE FROM {0} WHERE {1}=? AND {2}=?",
                 sTableName, sColNames[(int)Columns.OriginalElementId], sColNames[(int)Columns.ElementGuid]);
 
             sAddColumnWorksetPermCmdText = string.Format("ALTER TABLE {0} ADD COLUMN {1} GUID default '{2}'", sTableName,
@@ -643,9 +643,9 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
         /// <summary>
         /// Gets the workset permission id query cmd.
         /// </summary>
-        /// <param name="guid">workset permission id guid</param>
+        /// <param name="worksetPermissionId">workset permission id</param>
         /// <returns>Query cmd.</returns>
-        private SQLiteCommand getQueryByWorksetPermissionCmd(WorksetPermissionId guid)
+        private SQLiteCommand getQueryByWorksetPermissionCmd(WorksetPermissionId worksetPermissionId)
         {
             if (mReadByWorksetPermissionCmd == null)
             {
@@ -653,7 +653,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
                 mReadByWorksetPermissionCmd.CommandText = sReadByWorksetPermissionIdCmdText;
                 mReadByWorksetPermissionCmd.Parameters.Add(mParameters[(int)Columns.WorksetPermissionId]);
             }
-            mParameters[(int)Columns.WorksetPermissionId].Value = guid.GUIDValue.GUID;
+            mParameters[(int)Columns.WorksetPermissionId].Value = worksetPermissionId.GUIDValue.GUID;
             return mReadByWorksetPermissionCmd;
         }
 
@@ -809,9 +809,8 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
                 mDeleteCmd.Parameters.Add(mParameters[(int)Columns.ElementGuid]);
             }
 
-            ElementPermissionId eId = elemPermId;
-            mParameters[(int)Columns.OriginalElementId].Value = eId.OriginalElementId.asInteger();
-            mParameters[(int)Columns.ElementGuid].Value = eId.GUIDValue.GUID;
+            mParameters[(int)Columns.OriginalElementId].Value = elemPermId.OriginalElementId.asInteger();
+            mParameters[(int)Columns.ElementGuid].Value = elemPermId.GUIDValue.GUID;
             return mDeleteCmd;
         }
         #endregion

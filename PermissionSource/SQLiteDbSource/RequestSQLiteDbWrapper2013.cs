@@ -225,7 +225,6 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
         {
             ElementPermissionRequestList requests = new ElementPermissionRequestList();
             initReadAllRequestsCmd();
-            int count = 0;
 
             using (SQLiteDataReader dataReader = mReadAllRequestsCmd.ExecuteReaderWithRetry())
             {
@@ -252,8 +251,6 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
                         request = new ElementPermissionRequest(requestId, userId, timeStamp, elemPIdSet);
 
                         requests.Add(request);
-
-                        ++count;
 
                         // update cache info
                         currReqDbId = rqId;

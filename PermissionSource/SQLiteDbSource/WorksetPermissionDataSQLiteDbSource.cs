@@ -133,8 +133,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
             {
                 using (WorksetPermissionDataSQLiteDbWrapper wrapper = getDbWrapper())
                 {
-                    WorksetPermissionRecord record = wrapper.readWorksetRecord(toReadId);
-                    return record;
+                    return wrapper.readWorksetRecord(toReadId);
                 }
             }
             catch (PermissionSourceException)
@@ -312,7 +311,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
                 SortedDictionary<WorksetPermissionId, PermissionRecord> convRecord = new SortedDictionary<WorksetPermissionId, PermissionRecord>();
                 foreach (var permRecord in toWritePermRecords)
                 {
-                    convRecord.Add(permRecord.PermElementId as WorksetPermissionId, permRecord as PermissionRecord);
+                    convRecord.Add(permRecord.PermElementId as WorksetPermissionId, permRecord);
                 }
 
                 int existPids = 0;

@@ -237,8 +237,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
       public override long getSize()
       {
          initCountAllCommand();
-         var retVal = (long)mCountAllCmd.ExecuteScalar();
-         return retVal;
+         return (long)mCountAllCmd.ExecuteScalar();
       }
 
       public override bool isEmpty()
@@ -574,8 +573,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
             var worksetId = new WorksetId(reader.GetInt32((int)Columns.WorksetId));
             var lastDataModified = new EpisodeId(reader.GetInt32((int)Columns.LastDataModificationDate));
             var isDeleted = reader.GetBoolean((int)Columns.MarkDeleted);
-            var wPermRecord =  new WorksetPermissionRecord(id, wPermInfo, worksetId, lastDataModified, isDeleted);
-            return wPermRecord;
+            return new WorksetPermissionRecord(id, wPermInfo, worksetId, lastDataModified, isDeleted);
          }
          catch (Exception e)
          {

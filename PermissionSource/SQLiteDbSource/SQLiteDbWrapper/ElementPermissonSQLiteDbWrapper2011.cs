@@ -455,8 +455,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
             mParameters[(int)Columns.GrantDate].Value = info.GrantDate.asInteger();
             mParameters[(int)Columns.UserId].Value = info.Owner.asShort();
 
-            UserId editUser = info.Owner as UserId;
-            if (editUser.isNoOne() || info.Owner.isUnassigned())
+            if (info.Owner.isNoOne() || info.Owner.isUnassigned())
             {
                 mParameters[(int)Columns.Status].Value = 1; // empty, new
             }
@@ -489,8 +488,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
             mParameters[(int)Columns.GrantDate].Value = info.GrantDate.asInteger();
             mParameters[(int)Columns.UserId].Value = info.Owner.asShort();
 
-            UserId editUser = info.Owner as UserId;
-            if (editUser.isNoOne() || info.Owner.isUnassigned())
+            if (info.Owner.isNoOne() || info.Owner.isUnassigned())
             {
                 mParameters[(int)Columns.Status].Value = 1; // empty, new
             }

@@ -136,9 +136,9 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.F
                 }
 
                 for (int i = 0; i < requestCount && mFileStream.Position < mFileStream.Length; ++i) {
-                    var wsPermissionReq = new ElementPermissionRequest();
-                    wsPermissionReq.deserialize(reader);
-                    mRequestsPack.Requests.Add(wsPermissionReq);
+                    var permissionRequest = new ElementPermissionRequest();
+                    permissionRequest.deserialize(reader);
+                    mRequestsPack.Requests.Add(permissionRequest);
                 }
 
                 if (mRequestsPack.Requests.Count < requestCount) {

@@ -260,8 +260,8 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
                         continue;
 
                     var origElemId = new OriginalElementId(dataReader.GetInt32(3));
-                    var edId = new GUIDValue(dataReader.GetGuid(4));
-                    ElementPermissionId elemPId = new ElementPermissionId(edId, origElemId);
+                    var elementGuid = new GUIDValue(dataReader.GetGuid(4));
+                    ElementPermissionId elemPId = new ElementPermissionId(elementGuid, origElemId);
                     request.ElementIdSet.Add(elemPId);
                 }
             }

@@ -131,7 +131,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
 
             try
             {
-                int readId = 0;
+                int readCount = 0;
                 using (WorksetPermissionSQLiteDbWrapper worksetPermissionSQLiteDbWrapper = getWorksetPermissionSQLiteDbWrapper())
                 {
                     // read the PermRecords corresponding the toReadIds
@@ -141,7 +141,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
                         if (readOne != null)
                         {
                             readPermRecords.Add(readOne);
-                            readId++;
+                            readCount++;
                         }
                         else
                         {
@@ -149,7 +149,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
                         }
                     }
                 }
-                return readId;
+                return readCount;
             }
             catch (PermissionSourceException)
             {

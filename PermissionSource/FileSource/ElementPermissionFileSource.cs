@@ -59,7 +59,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.F
         }
 
         /// <summary>
-        /// Implementation of IPermissionSource.readAll.
+        /// Implementation of IElementPermissionSource.readAll.
         /// It checks if input write mode is supported by this data source provider implementation.
         /// It loads binary file if this has not been done already. It returns all permission records of all elements
         /// in the file.
@@ -159,7 +159,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.F
         /// a. The underlying permission source provider has been opened.
         /// b. No pending source write operation that conflict with this read operation. 
         /// After all conditions are checked, it loads the binary source into memory and return permission records specified by the input element#
-        /// Two implementations of IElementPermissionSource exists: ElementPermissionFileSource and ElementPermissionDBSource. 
+        /// Two implementations of IElementPermissionSource exists: ElementPermissionFileSource and ElementPermissionSQLiteDbSource. 
         /// They offers different implementations of this API.
         /// </summary>
         /// <param name="lastCommonEpisodeId">Specifies common episode id that has been merged into central.</param>
@@ -235,7 +235,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.F
         }
 
         /// <summary>
-        /// Implementation of IPermissionSource.writeAllRecords.
+        /// Implementation of IElementPermissionSource.writeAllRecords.
         /// It expects verified input parameters from Permission Data Manager. 
         /// It checks if input write mode is supported by this data source provider implementation.
         /// It first loads file into memory. It then sends the content to be written into a header template. 

@@ -232,12 +232,12 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
             var connectionStringBuilder = new SQLiteConnectionStringBuilder
             {
                 DataSource = mDbPath,
-                /// Binary_Guid is 16 bytes binary blob, Boost aligns to Big-endian byte order on any platform
+                /// BinaryGUID is 16 bytes binary blob, Boost aligns to Big-endian byte order on any platform
                 /// read/write as bytes and compare as bytes. like MD5, SHA1
                 BinaryGUID = true,
                 /// tweak: change cache size to 4MB from 2MB
                 CacheSize = 4000,
-                /// tweak: change page size to 4k to match meta data. This has to be performed before create the database. Afterwards, VACUMM cmd must be performed.
+                /// tweak: change page size to 4k to match meta data. This has to be performed before create the database. Afterwards, VACUUM cmd must be performed.
                 PageSize = 4096,
                 /// tweak: no rollback journal
                 JournalMode = SQLiteJournalModeEnum.Off,

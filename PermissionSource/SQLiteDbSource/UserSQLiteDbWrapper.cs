@@ -140,7 +140,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
                 initIsEmptyCmd();
             }
 
-            // execute the query with SQLiteReader
+            // execute the query with SQLiteDataReader
             using (SQLiteDataReader reader = mIsEmptyCmd.ExecuteReaderWithRetry(CommandBehavior.SingleRow))
             {
                 if (reader == null || !reader.HasRows)

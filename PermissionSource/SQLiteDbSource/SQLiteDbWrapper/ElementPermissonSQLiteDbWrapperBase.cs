@@ -112,9 +112,9 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
         #endregion
 
         #region Common Implementation
-        #region IDispose
+        #region IDisposable
         /// <summary>
-        /// This method will implement the IDispose interface.
+        /// This method will implement the IDisposable interface.
         /// </summary>
         public void Dispose()
         {

@@ -8,7 +8,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.OleFile
     /// Refer to MSDN OLE Structured Storage Error Codes.
     /// </summary>
     [CLSCompliant(false)]
-    public enum ComEorrCodes : uint
+    public enum ComErrorCodes : uint
     {
         STG_E_ACCESSDENIED = 0x80030005,
         STG_E_FILEALREADYEXISTS = 0x80030050,

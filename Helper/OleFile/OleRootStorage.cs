@@ -41,7 +41,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.OleFile
             Guid iid_IStorage = new Guid(IID_IStorage.ToByteArray());
             UInt32 result = Win32APIs.StgCreateStorageEx( StoragePath  ,
                                                          (Int32)grfMode ,
-                                                          5             , // STGFMT_DOCFILE
+                                                          (Int32)STGFMT.STGFMT_DOCFILE,
                                                           0             ,
                                                           IntPtr.Zero, // Default security, effective owner derived from impersonation token
                                                           IntPtr.Zero, // Default storage property
@@ -79,7 +79,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.OleFile
             Guid iid_IStorage = new Guid(IID_IStorage.ToByteArray());
             uint result = Win32APIs.StgOpenStorageEx( StoragePath, 
                                                       grfMode,
-                                                      5, // STGFMT_DOCFILE
+                                                      (Int32)STGFMT.STGFMT_DOCFILE,
                                                       0,
                                                       IntPtr.Zero, // Default security, effective owner derived from impersonation token
                                                       IntPtr.Zero, // Default storage property

@@ -208,7 +208,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.OleFile
             {
                 try
                 {
-                    mCOMStorage.Commit((UInt32)StgCommitFlags.CommitConsolidate);
+                    mCOMStorage.Commit((UInt32)STGC.STGC_CONSOLIDATE);
                 }
                 catch (System.Runtime.InteropServices.COMException comException)
                 {

@@ -116,7 +116,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.OleFile
             {
                 try
                 {
-                    mCOMStream.Commit((int)Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.OleFile.StgCommitFlags.CommitConsolidate);
+                    mCOMStream.Commit((int)STGC.STGC_CONSOLIDATE);
                 }
                 catch (System.Runtime.InteropServices.COMException comException)
                 {

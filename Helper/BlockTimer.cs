@@ -12,11 +12,11 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper
         public BlockTimer(string msg)
         {
             mMessage = msg;
-            LogUtils.LogBockTimer(mMessage + getMemoryUsageInfo(), true);
+            LogUtils.LogBlockTimer(mMessage + getMemoryUsageInfo(), true);
         }
 
-        public BlockTimer(MethodBase methodBse)
-            : this(string.Format("{0}.{1}", methodBse.DeclaringType.FullName, methodBse.Name))
+        public BlockTimer(MethodBase methodBase)
+            : this(string.Format("{0}.{1}", methodBase.DeclaringType.FullName, methodBase.Name))
         {
         }
 
@@ -35,7 +35,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper
         {
             if (disposing)
             {
-                LogUtils.LogBockTimer(mMessage + getMemoryUsageInfo(), false);
+                LogUtils.LogBlockTimer(mMessage + getMemoryUsageInfo(), false);
             }
         }
 

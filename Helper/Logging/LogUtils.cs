@@ -126,7 +126,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.Logging
         /// <summary>
         /// To log an block timer
         /// </summary>
-        public static void LogBockTimer(string strBlockTimer, bool bStart)
+        public static void LogBlockTimer(string strBlockTimer, bool bStart)
         {
             try
             {

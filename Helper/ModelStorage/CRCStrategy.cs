@@ -291,16 +291,16 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.ModelStorag
                 uint largestSmallerSizeWithSubMinimalOverhead = minimumBufferSize - 1;
 
                 // find how much data can fit in the next smaller buffer given this 
-                uint maxBitsForSmallerSizeWithSubMinimalOverhead = maxDataBytesForBufferSize(oldSet, largestSmallerSizeWithSubMinimalOverhead);
+                uint maxBytesForSmallerSizeWithSubMinimalOverhead = maxDataBytesForBufferSize(oldSet, largestSmallerSizeWithSubMinimalOverhead);
 
                 // find minimum buffer size required to store that amount of data to find the threshold buffer size 
-                uint minimumBufferSizeToHandleAdditionalData = sufficientBufferSizeForData(newSet, maxBitsForSmallerSizeWithSubMinimalOverhead);
+                uint minimumBufferSizeToHandleAdditionalData = sufficientBufferSizeForData(newSet, maxBytesForSmallerSizeWithSubMinimalOverhead);
 
                 // find maximum data size that can be handled by this buffer to find the threshold data size 
-                uint maxBitsForSizeOfAdditionalData = maxDataBytesForBufferSize(newSet, minimumBufferSizeToHandleAdditionalData);
+                uint maxBytesForSizeOfAdditionalData = maxDataBytesForBufferSize(newSet, minimumBufferSizeToHandleAdditionalData);
 
                 // record threshold data size, above which, the next crc type should be used 
-                m_dataSizeCeilings[point] = maxBitsForSizeOfAdditionalData;
+                m_dataSizeCeilings[point] = maxBytesForSizeOfAdditionalData;
 
                 // record threshold buffer size, above which, the next crc type should be used 
                 m_bufferSizeCeilings[point] = minimumBufferSizeToHandleAdditionalData;
@@ -748,7 +748,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.ModelStorag
         }
 
         /// <summary>
-        /// Reads a buffer into _buffer (all or some buffers).
+        /// Reads a buffer into m_buffer (all or some buffers).
         /// </summary>
         private void readBuffer()
         {
@@ -766,7 +766,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.ModelStorag
                 // of padding used, which is encoded at the beginning of the buffer.
                 ulong preChecksumBits = CRCStrategy.preChecksumBits(parameters, m_partialBufferSize);
                 ulong widthOfSizeOfFirstPadding = parameters.WidthOfSizeOfFirstPadding;
-                uint firstPaddingSize = (preChecksumBits < widthOfSizeOfFirstPadding) ? 0 : (uint)extractUnsigned(m_buffer, widthOfSizeOfFirstPadding, preChecksumBits - widthOfSizeOfFirstPadding);
+                uint firstPaddingSize = (preChecksumBits < widthOfSizeOfFirstPadding) ? 0 : extractUnsigned(m_buffer, widthOfSizeOfFirstPadding, preChecksumBits - widthOfSizeOfFirstPadding);
                 ulong dataBits = preChecksumBits - widthOfSizeOfFirstPadding - firstPaddingSize * CRCParameters.WidthOfByte;
                 if (dataBits > preChecksumBits)
                 {

@@ -121,10 +121,10 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.OleFile
 
         public OleStream CreateStream(string streamName, StorageMode grfMode)
         {
-            System.Runtime.InteropServices.ComTypes.IStream storage = null;
+            System.Runtime.InteropServices.ComTypes.IStream nativeStream = null;
             try
             {
-                mCOMStorage.CreateStream(streamName, (UInt32)grfMode, 0, 0, out storage);
+                mCOMStorage.CreateStream(streamName, (UInt32)grfMode, 0, 0, out nativeStream);
             }
             catch (System.Runtime.InteropServices.COMException comException)
             {
@@ -134,7 +134,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.OleFile
             {
                 throw;
             }
-            OleStream stream = new OleStream(storage, streamName);
+            OleStream stream = new OleStream(nativeStream, streamName);
             mStreams.Add(stream);
 
             return stream;

@@ -200,8 +200,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.ModelStorag
                     }
                 }
             } else {
-                ModelIdentity tempModelIdentity = getModelIdentity();
-                return new PermissionsIdentity(tempModelIdentity.IdentityGUID);
+                return new PermissionsIdentity(getModelIdentity().IdentityGUID);
             }
         }
 

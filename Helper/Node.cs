@@ -122,11 +122,11 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper
         ///  Reads in the comma-separated list of roles to assign to this Node from the machine's environment variable.
         private void readRolesFromEnvVar() {
             mRole = NodeRole.None;
-            string roles = System.Environment.GetEnvironmentVariable( "RSROLE2015" ,
+            string roles = System.Environment.GetEnvironmentVariable( SharedConstants.RevitServerRolesEnvironmentVariable,
                                                                       EnvironmentVariableTarget.Machine );
             if( null == roles ) {
                 string msg = string.Format( "System environment variable \"{0}\" not found.",
-                                            "RSROLE2015" );
+                                            SharedConstants.RevitServerRolesEnvironmentVariable );
                 throw new MissingRoleEnvironmentVariableException( msg );
             }
             List<String> tokens = new List<String>( roles.Split( new Char[] { ',' } ,

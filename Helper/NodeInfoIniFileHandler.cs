@@ -27,7 +27,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper
         ///  on the context in which the process was launched.
         private void locateIniFile( string secondaryFolder ) {
             string rootPath = Environment.GetFolderPath( Environment.SpecialFolder.CommonApplicationData );
-            string path = string.Format( @"Autodesk\Revit Server {0}\Config", "2015" );
+            string path = string.Format( @"Autodesk\Revit Server {0}\Config", SharedConstants.REVITSERVER_VERSION );
             iniFileFullPath = Path.Combine( rootPath , path , iniFileName );
             if (!File.Exists(iniFileFullPath) && !string.IsNullOrEmpty(secondaryFolder))
             {

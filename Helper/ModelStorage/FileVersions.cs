@@ -31,15 +31,6 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.ModelStorag
    /// </summary>
    public enum BasicFileInfoStreamVersion
    {
-      // Other names of the versions below, as the stream readers call them
-      BFISV_FirstUpdate = BFISV_LastSavePath,
-      BFISV_Fourth = BFISV_OpenWorksetDefault,
-      BFISV_FifthUpdate = BFISV_IsLT,
-      BFISV_SixthUpdate = BFISV_CentralModelIdentity,
-      BFISV_AddLocaleWhenSaved = BFISV_LocaleWhenSaved,
-      BFISV_EighthUpdate = BFISV_AllLocalChangesSavedToCentral,
-      BFISV_NinthUpdate = BFISV_LatestCentralVersionAndEpisode,
-
       BFISV_Orig = 0,
       BFISV_LastSavePath,
       BFISV_DetailedBuildVersion,

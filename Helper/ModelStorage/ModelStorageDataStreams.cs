@@ -109,20 +109,20 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.ModelStorag
                     basicFileInfo.Username = readString(reader);
                     basicFileInfo.CentralPath = readString(reader);
                     basicFileInfo.BuildVersion = readString(reader);
-                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_FirstUpdate)
+                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_LastSavePath)
                         basicFileInfo.SavedPath = readString(reader);
-                    if(basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_Fourth)
+                    if(basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_OpenWorksetDefault)
                         basicFileInfo.OpenWorksetDefault = reader.ReadInt32();
-                    if(basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_FifthUpdate)
+                    if(basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_IsLT)
                         basicFileInfo.IsLT = reader.ReadBoolean();
-                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_SixthUpdate)
+                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_CentralModelIdentity)
                         basicFileInfo.CentralIdentity = new ModelIdentity(new GUIDValue(
                             new System.Guid(readString(reader))));
-                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_AddLocaleWhenSaved)
+                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_LocaleWhenSaved)
                         basicFileInfo.LocaleWhenSaved = readString(reader);
-                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_EighthUpdate)
+                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_AllLocalChangesSavedToCentral)
                         basicFileInfo.AllLocalChangesSavedToCentral = reader.ReadBoolean();
-                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_NinthUpdate)
+                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_LatestCentralVersionAndEpisode)
                     {
                         basicFileInfo.LatestCentralVersion = reader.ReadInt32();
                         basicFileInfo.LatestCentralEpisodeGUID = new GUIDValue(
@@ -170,19 +170,19 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.ModelStorag
                     writeString(writer, basicFileInfo.Username);
                     writeString(writer, basicFileInfo.CentralPath);
                     writeString(writer, basicFileInfo.BuildVersion);
-                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_FirstUpdate)
+                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_LastSavePath)
                         writeString(writer, basicFileInfo.SavedPath);
-                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_Fourth)
+                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_OpenWorksetDefault)
                         writer.Write(basicFileInfo.OpenWorksetDefault);
-                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_FifthUpdate)
+                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_IsLT)
                         writer.Write(basicFileInfo.IsLT);
-                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_SixthUpdate)
+                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_CentralModelIdentity)
                         writeString(writer, basicFileInfo.CentralIdentity.IdentityGUID.GUID.ToString());
-                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_AddLocaleWhenSaved)
+                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_LocaleWhenSaved)
                         writeString(writer, basicFileInfo.LocaleWhenSaved);
-                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_EighthUpdate)
+                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_AllLocalChangesSavedToCentral)
                         writer.Write(basicFileInfo.AllLocalChangesSavedToCentral);
-                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_NinthUpdate)
+                    if (basicFileInfo.Version >= BasicFileInfoStreamVersion.BFISV_LatestCentralVersionAndEpisode)
                     {
                         writer.Write(basicFileInfo.LatestCentralVersion);
                         writeString(writer, basicFileInfo.LatestCentralEpisodeGUID.GUID.ToString());
@@ -308,33 +308,33 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.ModelStorag
             stringBuilder.AppendLine("Revit Build: ");
             stringBuilder.Append(BuildVersion);
 
-            if (Version >= BasicFileInfoStreamVersion.BFISV_FirstUpdate)
+            if (Version >= BasicFileInfoStreamVersion.BFISV_LastSavePath)
             {
                 stringBuilder.AppendLine(string.Format("Last Save Path: {0}", SavedPath));
             }
-            if (Version >= BasicFileInfoStreamVersion.BFISV_Fourth)
+            if (Version >= BasicFileInfoStreamVersion.BFISV_OpenWorksetDefault)
             {
                 stringBuilder.AppendLine(string.Format("Open Workset Default: {0}", OpenWorksetDefault));
             }
-            if (Version >= BasicFileInfoStreamVersion.BFISV_FifthUpdate)
+            if (Version >= BasicFileInfoStreamVersion.BFISV_IsLT)
             {
                 stringBuilder.AppendLine(string.Format("Revit LT File: {0}", IsLT));
             }
-            if(Version >= BasicFileInfoStreamVersion.BFISV_SixthUpdate)
+            if(Version >= BasicFileInfoStreamVersion.BFISV_CentralModelIdentity)
             {
                 stringBuilder.AppendLine(string.Format("Central Model Identity: {0}",
                     CentralIdentity.IdentityGUID.GUID.ToString()));
             }
-            if(Version >= BasicFileInfoStreamVersion.BFISV_AddLocaleWhenSaved)
+            if(Version >= BasicFileInfoStreamVersion.BFISV_LocaleWhenSaved)
             {
                 stringBuilder.AppendLine(string.Format("Locale When Saved: {0}", LocaleWhenSaved));
             }
-            if (Version >= BasicFileInfoStreamVersion.BFISV_EighthUpdate)
+            if (Version >= BasicFileInfoStreamVersion.BFISV_AllLocalChangesSavedToCentral)
             {
                 stringBuilder.AppendLine(string.Format("All Local Changes Saved To Central: {0}", 
                     AllLocalChangesSavedToCentral));
             }
-            if (Version >= BasicFileInfoStreamVersion.BFISV_NinthUpdate)
+            if (Version >= BasicFileInfoStreamVersion.BFISV_LatestCentralVersionAndEpisode)
             {
                 stringBuilder.AppendLine(string.Format(
                     "Central model's version number corresponding to the last reload latest: {0}",

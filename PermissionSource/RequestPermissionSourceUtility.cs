@@ -47,7 +47,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource
                 int num = 0;
                 foreach (var request in reqestsPack.Requests)
                 {
-                    if (elemPermReq.RequestId.Equals(request.RequestId))
+                    if (null != request && elemPermReq.RequestId.Equals(request.RequestId))
                     {
                         num++;
                     }

@@ -32,6 +32,18 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.E
             mPermSrcPath = permSrcPath;
         }
 
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        /// <param name="permSrcPath">the path of the file</param>
+        /// <param name="errMsg">the error message</param>
+        /// <param name="innerException">the inner exception</param>
+        protected PermissionSourceException(String permSrcPath, String errMsg, Exception innerException)
+            : base(errMsg, innerException)
+        {
+            mPermSrcPath = permSrcPath;
+        }
+
         public PermissionSourceException()
         {
         }
@@ -44,6 +56,13 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.E
         protected PermissionSourceException(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
+            mPermSrcPath = info.GetString("PermissionSourcePath");
+        }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue("PermissionSourcePath", mPermSrcPath);
         }
 
         /// <summary>
@@ -99,7 +118,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.E
         }
 
         public PermissionSourceCorruptionException(string message, Exception innerException)
-            : base(message, innerException)
+            : base(null, message, innerException)
         {
         }
 
@@ -137,7 +156,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.E
         }
 
         public PermissionSourceCreateFailedException(string message, Exception innerException)
-            : base(message, innerException)
+            : base(null, message, innerException)
         {
         }
 
@@ -175,7 +194,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.E
         }
 
         public PermissionSourceHasOpenedException(string message, Exception innerException)
-            : base(message, innerException)
+            : base(null, message, innerException)
         {
         }
 
@@ -213,7 +232,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.E
         }
 
         public PermissionSourceNotFoundException(string message, Exception innerException)
-            : base(message, innerException)
+            : base(null, message, innerException)
         {
         }
 
@@ -251,7 +270,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.E
         }
 
         public PermissionSourceNotOpenedException(string message, Exception innerException)
-            : base(message, innerException)
+            : base(null, message, innerException)
         {
         }
 
@@ -289,7 +308,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.E
         }
 
         public PermissionSourceOpenFailedException(string message, Exception innerException)
-            : base(message, innerException)
+            : base(null, message, innerException)
         {
         }
 
@@ -327,7 +346,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.E
         }
 
         public PermissionSourceOutOfLockException(string message, Exception innerException)
-            : base(message, innerException)
+            : base(null, message, innerException)
         {
         }
 

@@ -205,7 +205,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.F
             {
                 try
                 {
-                    string parentFolder = Path.GetDirectoryName(mFilePath);
+                    string parentFolder = Path.GetDirectoryName(Path.GetFullPath(mFilePath));
                     if (!Directory.Exists(parentFolder))
                     {
                         Directory.CreateDirectory(parentFolder);

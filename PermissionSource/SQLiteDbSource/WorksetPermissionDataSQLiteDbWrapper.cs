@@ -194,6 +194,18 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
             {
                mListColumnsCmd.Dispose();
             }
+            if (mIsEmptyCmd != null)
+            {
+               mIsEmptyCmd.Dispose();
+            }
+            if (mAddNewColumnLastDataModificationDateCmd != null)
+            {
+               mAddNewColumnLastDataModificationDateCmd.Dispose();
+            }
+            if (mReadAllPermissionsCmd != null)
+            {
+               mReadAllPermissionsCmd.Dispose();
+            }
          }
          base.Dispose(disposing);
       }
@@ -324,7 +336,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
             }
             reader.Read();
             var wRecord = readOneRecord(reader);
-            if (reader.NextResult())
+            if (reader.Read())
             {
                throw new PermissionSourceCorruptionException(mDbConnection.DataSource,
                                                 "there are multiple records in the source with the same workset id: "

@@ -298,7 +298,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
                     reader.Read();
                     PermissionRecord permRecord = readOneRecord(reader);
 
-                    if (reader.NextResult())
+                    if (reader.Read())
                     {
                         throw new PermissionSourceCorruptionException(
                             mDbConnection.DataSource, "there are multiple records in the source with the same workset id: " + id);

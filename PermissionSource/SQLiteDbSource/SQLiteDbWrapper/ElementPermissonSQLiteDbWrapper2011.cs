@@ -289,6 +289,10 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.PermissionSource.S
             {
                 mParameters[(int)Columns.GrantDate].Value = id.asInteger();
             }
+            else
+            {
+                mParameters[(int)Columns.GrantDate].Value = EpisodeId.Invalid.asInteger();
+            }
 
             using (SQLiteDataReader reader = mReadUpdatedRecordsSinceThisEpisodeCmd.ExecuteReaderWithRetry())
             {

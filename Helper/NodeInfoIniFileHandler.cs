@@ -46,6 +46,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper
                 int lineNumber = 0;
                 string[] lines = File.ReadAllLines( iniFileFullPath );
                 foreach( string line in lines ) {
+                    lineNumber++;
                     // Don't process comments
                     if( line.Trim().StartsWith( ";" ) || line.Trim().StartsWith( "//" ) == true ) {
                         continue;
@@ -67,7 +68,6 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper
                                                                 tmp , lineNumber , iniFileFullPath ) );
                         }
                     }
-                    lineNumber++;
                 }
             } else {
                 LogUtils.LogMessage( string.Format( "Failed to find node info file \"{0}\".", iniFileFullPath ) );

@@ -11,7 +11,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.Exceptions
     public abstract class DataStorageException : Exception
     {
         public DataStorageException(string errMsg)
-            : this(errMsg, null)
+            : base(errMsg, null)
         {
             LogUtils.LogMessage(this);
         }

@@ -28,6 +28,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.Logging
             if (logger == null)
             {
                 // protect in case of logger issues
+                invocation.Proceed();
                 return;
             }
 
@@ -42,7 +43,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.Logging
             catch (Exception e)
             {
                 logger.LogError("BlockError: " + e);
-                throw e;
+                throw;
             }
             finally
             {

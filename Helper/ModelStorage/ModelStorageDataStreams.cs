@@ -23,29 +23,31 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.ModelStorag
         {
             if (!File.Exists(rvtFilePath))
                 return null;
-            StorageMode mode = StorageMode.ReadWrite | StorageMode.ShareExclusive;
+            StorageMode mode = StorageMode.Read | StorageMode.ShareDenyWrite;
             OleRootStorage oleRootStorage = new OleRootStorage();
             BasicFileInfo basicFileInfo = null;
+            string tempBasicFileInfoFileName = Path.GetTempFileName();
             try
             {
                 if (!oleRootStorage.Open(rvtFilePath, (int)mode))
                     return null;
 
                 OleStream oleBasicFileInfoStream = oleRootStorage.OpenStream(
-                    m_ModelDataStreamIdentifier.StreamName, mode);
-                string tempBasicFileInfoFileName = Path.GetTempFileName();
+                    m_ModelDataStreamIdentifier.StreamName, StorageMode.Read | StorageMode.ShareExclusive);
                 if(!oleBasicFileInfoStream.Export(tempBasicFileInfoFileName))
                     return null;
 
                 basicFileInfo = ReadFromStreamFile(tempBasicFileInfoFileName);
             }
-            catch (Exception)
+            catch (Exception e)
             { 
+                Logging.LogUtils.logException(e);
                 return null; 
             }
             finally
             {
                 oleRootStorage.Close(false);
+                File.Delete(tempBasicFileInfoFileName);
             }
             return basicFileInfo;
         }
@@ -56,6 +58,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.ModelStorag
                 return false;
             StorageMode mode = StorageMode.ReadWrite | StorageMode.ShareExclusive;
             OleRootStorage oleRootStorage = new OleRootStorage();
+            string tempBasicFileInfoFileName = Path.GetTempFileName();
             try
             {
                 if (!oleRootStorage.Open(rvtFilePath, (int)mode))
@@ -63,7 +66,6 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.ModelStorag
 
                 OleStream oleBasicFileInfoStream = oleRootStorage.OpenStream(
                     m_ModelDataStreamIdentifier.StreamName, mode);
-                string tempBasicFileInfoFileName = Path.GetTempFileName();
                 if (!WriteToStreamFile(tempBasicFileInfoFileName, basicFileInfo))
                     return false;
                 if (!oleBasicFileInfoStream.Import(tempBasicFileInfoFileName))
@@ -72,13 +74,15 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.ModelStorag
                 oleBasicFileInfoStream.Commit();
                 oleRootStorage.Commit();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Logging.LogUtils.logException(e);
                 return false;
             }
             finally
             {
                 oleRootStorage.Close(true);
+                File.Delete(tempBasicFileInfoFileName);
             }
             return true;
         }
@@ -98,7 +102,9 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.ModelStorag
             using (BinaryReader reader = new BinaryReader(
                 File.Open(
                     basicFileInfoFilename, 
-                    FileMode.Open),
+                    FileMode.Open,
+                    FileAccess.Read,
+                    FileShare.Read),
                     Encoding.Unicode))
             {
                 try
@@ -157,7 +163,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.ModelStorag
             using (BinaryWriter writer = new BinaryWriter(
                 File.Open(
                     basicFileInfoFilename, 
-                    FileMode.OpenOrCreate,
+                    FileMode.Create,
                     FileAccess.Write,
                     FileShare.None), 
                     Encoding.Unicode))
@@ -298,15 +304,16 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.ModelStorag
             {
                 stringBuilder.Append("Unknown");
             }
+            stringBuilder.AppendLine();
 
-            stringBuilder.AppendLine("Username: ");
-            stringBuilder.Append(Username);
+            stringBuilder.Append("Username: ");
+            stringBuilder.AppendLine(Username);
 
-            stringBuilder.AppendLine("Central Model Path: ");
-            stringBuilder.Append(CentralPath);
+            stringBuilder.Append("Central Model Path: ");
+            stringBuilder.AppendLine(CentralPath);
 
-            stringBuilder.AppendLine("Revit Build: ");
-            stringBuilder.Append(BuildVersion);
+            stringBuilder.Append("Revit Build: ");
+            stringBuilder.AppendLine(BuildVersion);
 
             if (Version >= BasicFileInfoStreamVersion.BFISV_LastSavePath)
             {

@@ -162,7 +162,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.OleFile
             {
                 throw new OleCOMException(streamName, "Failed to open stream.", comException);
             }
-            if( COMStorage == null ) {
+            if( nativeStream == null ) {
                 return null;
             }
 

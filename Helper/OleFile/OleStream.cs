@@ -31,7 +31,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.OleFile
 
         public bool Import(string filePath)
         {
-            using (FileStream stream = new FileStream(filePath, FileMode.Open))
+            using (FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 return Import(stream);
             }
@@ -79,6 +79,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.OleFile
                 dstStream = new FileStream(filePath, FileMode.Create);
                 System.Runtime.InteropServices.ComTypes.STATSTG nativeStat;
                 mCOMStream.Stat(out nativeStat, 0);
+                mCOMStream.Seek(0, 0 /* STREAM_SEEK_SET */, IntPtr.Zero);
 
                 int bytesCopied = 0;
                 IntPtr bytesCopiedPtr = new IntPtr(&bytesCopied);

@@ -49,7 +49,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.SQLite
                 return null;
             }
 
-            return mSqliteConnection.BeginTransactionWithRetry();
+            return mSqliteTransaction = mSqliteConnection.BeginTransactionWithRetry();
         }
 
         #region IDisposable members

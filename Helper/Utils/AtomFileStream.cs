@@ -240,12 +240,18 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.Utils
         /// </summary>
         public override void Close()
         {
-            // A stream closed before can neither be read nor written: nothing is left to end.
-            if (CanRead || CanWrite)
+            try
             {
-                endAtomWrite();
+                // A stream closed before can neither be read nor written: nothing is left to end.
+                if (CanRead || CanWrite)
+                {
+                    endAtomWrite();
+                }
             }
-            base.Close();
+            finally
+            {
+                base.Close();
+            }
         }
 
         /// <summary>
@@ -400,7 +406,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Helper.Utils
 
                 // Restore cursor if needed and set restore succssful flag
                 //
-                if (mOriginalPosition > 0)
+                if (mOriginalPosition >= 0)
                 {
                     base.Position = mOriginalPosition;
                 }

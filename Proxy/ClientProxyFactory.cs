@@ -82,7 +82,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Proxy
             catch (Exception e)
             {
                 LogUtils.LogMessage(e);
-                throw new ProxyGenerationException("A problem occurred generating a proxy for the client action, " + clientAction.ToString());
+                throw new ProxyGenerationException("A problem occurred generating a proxy for the client action, " + clientAction.ToString(), e);
             }
 
             return proxyPair;
@@ -115,7 +115,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Proxy
             catch (Exception e)
             {
                 LogUtils.LogMessage(e);
-                throw new ProxyGenerationException("A problem occurred generating factory key for the client action, " + clientAction.ToString());
+                throw new ProxyGenerationException("A problem occurred generating factory key for the client action, " + clientAction.ToString(), e);
             }
             finally
             {
@@ -183,6 +183,13 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.Proxy
             {        
                 if (disposing)
                 {
+                    // Abort releases each cached factory and its channels at once, without waiting on a server.
+                    foreach (IChannelFactory channelFactory in channelFactoryCache.Values)
+                    {
+                        channelFactory.Abort();
+                    }
+                    channelFactoryCache.Clear();
+
                     if (rwl != null)
                     {
                         rwl.Dispose();

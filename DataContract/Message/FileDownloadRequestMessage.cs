@@ -33,7 +33,7 @@ namespace Autodesk.RevitServer.Enterprise.Common.ClientServer.DataContract.Messa
             string _FileId = FileId;
 
             // Wrap long ID's which just strings containing "model GUID\file id" in a bogus ModelIdentity
-            if (string.IsNullOrEmpty(_FileId) || _FileId.Replace('/', '\\').IndexOf("\\") < 0)
+            if (string.IsNullOrEmpty(_FileId) || _FileId.IndexOfAny(new char[] { '\\', '/' }) < 0)
             {
                 return (ModelIdentity.InvalidModelIdentity);
             }
